@@ -1,0 +1,11 @@
+namespace check_filesystem_e.My
+{
+    [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
+    [global::System.CodeDom.Compiler.GeneratedCode("MyTemplate", "10.0.0.0")]
+    internal class MyApplication : global::Microsoft.VisualBasic.ApplicationServices.ConsoleApplicationBase
+    {
+        public MyApplication()
+        {
+        }
+    }
+}
