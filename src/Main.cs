@@ -112,7 +112,7 @@ namespace check_filesystem_e
                         num = Main.exclude.Length - 1;
                         for (i = 0; i <= num; i++)
                         {
-                            Main.exclude[i] = Main.path + "\\" + Main.exclude[i];
+                            Main.exclude[i] = Main.path + Path.DirectorySeparatorChar + Main.exclude[i];
                         }
                     }
                     if (Main.debug)

@@ -62,6 +62,16 @@ namespace check_filesystem_e.Tests
         }
 
         [Fact]
+        public void ExcludedFolderIsNotScanned()
+        {
+            string dir = Tree(("f1.dat", 1024), ("a/x/bad.dat", 513), ("b/bad2.dat", 100));
+            var result = Run("subdir=" + dir, "filename=*.dat", "filesize=512", "exclude=b");
+            Assert.Equal(2, result.Code);
+            Assert.Equal("CRITICAL: 2 files scanned in " + dir + " - 1 Files are corrupt - " + Path.Combine(dir, "a", "x", "bad.dat"), result.Output);
+            Assert.Equal(0, Run("subdir=" + dir, "filename=*.dat", "filesize=512", "exclude=a,b").Code);
+        }
+
+        [Fact]
         public void DebugPrintsTheScan()
         {
             string dir = Tree(("f1.dat", 1024), ("sub/bad.dat", 3));
