@@ -83,15 +83,15 @@ namespace check_filesystem_e
                         // Check Args
                         if (Strings.LCase(text).StartsWith("subdir="))
                         {
-                            Main.path = text.Split(new char[] { '=' })[1];
+                            Main.path = text.Split(new char[] { '=' }, 2)[1];
                         }
                         if (Strings.LCase(text).StartsWith("exclude="))
                         {
-                            Main.exclude = Strings.Split(text.Split(new char[] { '=' })[1], ",", -1, Constants.vbBinaryCompare);
+                            Main.exclude = Strings.Split(text.Split(new char[] { '=' }, 2)[1], ",", -1, Constants.vbBinaryCompare);
                         }
                         if (Strings.LCase(text).StartsWith("filename="))
                         {
-                            Main.filename = text.Split(new char[] { '=' })[1];
+                            Main.filename = text.Split(new char[] { '=' }, 2)[1];
                         }
                         if (Strings.LCase(text).StartsWith("filesize="))
                         {
@@ -112,7 +112,7 @@ namespace check_filesystem_e
                         num = Main.exclude.Length - 1;
                         for (i = 0; i <= num; i++)
                         {
-                            Main.exclude[i] = Main.path + Path.DirectorySeparatorChar + Main.exclude[i];
+                            Main.exclude[i] = Path.GetFullPath(Main.path + Path.DirectorySeparatorChar + Main.exclude[i]);
                         }
                     }
                     if (Main.debug)

@@ -69,6 +69,7 @@ namespace check_filesystem_e.Tests
             Assert.Equal(2, result.Code);
             Assert.Equal("CRITICAL: 2 files scanned in " + dir + " - 1 Files are corrupt - " + Path.Combine(dir, "a", "x", "bad.dat"), result.Output);
             Assert.Equal(0, Run("subdir=" + dir, "filename=*.dat", "filesize=512", "exclude=a,b").Code);
+            Assert.Equal(0, Run("subdir=" + dir + Path.DirectorySeparatorChar, "filename=*.dat", "filesize=512", "exclude=a,b").Code);
         }
 
         [Fact]
