@@ -18,7 +18,7 @@ namespace check_filesystem_e
             Main.filesize = -1;
             Main.timeout = 15;
             Main.debug = false;
-            Main.status = 0;
+            Main.status = Main.OK;
             Main.corruptFiles = null;
             Main.corruptCount = 0;
             Main.wellCount = 0;
@@ -104,7 +104,7 @@ namespace check_filesystem_e
                     }
                     if (Operators.CompareString(Main.path, "notSet", false) == 0 | Operators.CompareString(Main.filename, "notSet", false) == 0 | Main.filesize == -1)
                     {
-                        Main.ExitToNagios(2, "Arguments not set correctly or missing. Please use ARG=VALUE");
+                        Main.ExitToNagios(Main.CRITICAL, "Arguments not set correctly or missing. Please use ARG=VALUE");
                     }
                     if (Main.exclude != null)
                     {
@@ -132,13 +132,13 @@ namespace check_filesystem_e
                     Main.timer.Interval = (double)(Main.timeout * 1000);
                     Main.timer.Enabled = true;
                     Main.walkDirectoryTree(Main.path);
-                    if (Main.status == 0)
+                    if (Main.status == Main.OK)
                     {
-                        Main.ExitToNagios(0, Strings.Replace("OK: " + Conversions.ToString(Main.wellCount) + " files scaned in " + Main.path + " No corrupt files found\r\n", "\\", "/", 1, -1, Constants.vbBinaryCompare));
+                        Main.ExitToNagios(Main.OK, Strings.Replace("OK: " + Conversions.ToString(Main.wellCount) + " files scaned in " + Main.path + " No corrupt files found\r\n", "\\", "/", 1, -1, Constants.vbBinaryCompare));
                     }
                     else
                     {
-                        Main.ExitToNagios(2, Strings.Replace(string.Concat(new string[] {
+                        Main.ExitToNagios(Main.CRITICAL, Strings.Replace(string.Concat(new string[] {
                             "CRITICAL: ",
                             Conversions.ToString(Main.wellCount + Main.corruptCount),
                             " files scanned in ",
@@ -156,7 +156,7 @@ namespace check_filesystem_e
                     {
                         Console.WriteLine(e.StackTrace);
                     }
-                    Main.ExitToNagios(3, "UNKNOWN: " + e.Message);
+                    Main.ExitToNagios(Main.UNKNOWN, "UNKNOWN: " + e.Message);
                 }
             }
         }
@@ -180,7 +180,7 @@ namespace check_filesystem_e
                         }
                         Main.corruptCount++;
                         Main.corruptFiles = Main.corruptFiles + fileInfo.FullName + " - ";
-                        Main.status = 2;
+                        Main.status = Main.CRITICAL;
                     }
                     else
                     {
@@ -232,7 +232,7 @@ namespace check_filesystem_e
 
         public static void pluginTimedout(object sender, EventArgs e)
         {
-            Main.ExitToNagios(3, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(Main.timeout) + " sec)");
+            Main.ExitToNagios(Main.UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(Main.timeout) + " sec)");
         }
 
         public static void PrintHelp()
@@ -253,7 +253,7 @@ namespace check_filesystem_e
             Console.WriteLine("     help     - Show this text");
             Console.WriteLine("     debug    - Print details. NOT for use with nagios");
             Console.WriteLine();
-            Main.ExitToNagios(3, null);
+            Main.ExitToNagios(Main.UNKNOWN, null);
         }
 
         public static void PrintUsage()
@@ -261,7 +261,7 @@ namespace check_filesystem_e
             Console.WriteLine();
             Console.WriteLine("check_filesystem subdir=PATH filename=VALUE filesize=VALUE\r\n");
             Console.WriteLine("Copyright (C) 2014 SydeLin GmbH");
-            Main.ExitToNagios(3, null);
+            Main.ExitToNagios(Main.UNKNOWN, null);
         }
 
         public static void PrintVersion()
@@ -269,7 +269,7 @@ namespace check_filesystem_e
             Console.WriteLine();
             Console.WriteLine("check_filesystem - Revision: 1.2");
             Console.WriteLine("Copyright (C) 2014 SydeLin GmbH");
-            Main.ExitToNagios(3, null);
+            Main.ExitToNagios(Main.UNKNOWN, null);
         }
 
         private const string AUTHOR = "SydeLin GmbH";
