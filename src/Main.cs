@@ -56,10 +56,9 @@ namespace check_filesystem_e
             {
                 try
                 {
-                    string[] array = args;
-                    for (int j = 0; j < array.Length; j++)
+                    for (int j = 0; j < args.Length; j++)
                     {
-                        text = array[j];
+                        text = args[j];
                         // If 'DEBUG' =  print DEBUG INFO. NOT USE WITH NAGIOS
                         if (Strings.LCase(text).StartsWith("debug"))
                         {
@@ -108,9 +107,7 @@ namespace check_filesystem_e
                     }
                     if (Main.exclude != null)
                     {
-                        int num = 0;
-                        num = Main.exclude.Length - 1;
-                        for (i = 0; i <= num; i++)
+                        for (i = 0; i < Main.exclude.Length; i++)
                         {
                             Main.exclude[i] = Path.GetFullPath(Main.path + Path.DirectorySeparatorChar + Main.exclude[i]);
                         }
@@ -129,7 +126,7 @@ namespace check_filesystem_e
                         Console.WriteLine("Filename:" + Main.filename);
                         Console.WriteLine("Filesize:" + Conversions.ToString(Main.filesize));
                     }
-                    Main.timer.Interval = (double)(Main.timeout * 1000);
+                    Main.timer.Interval = Main.timeout * 1000;
                     Main.timer.Enabled = true;
                     Main.walkDirectoryTree(Main.path);
                     if (Main.status == Main.OK)
@@ -198,10 +195,9 @@ namespace check_filesystem_e
                     bool flag = false;
                     if (Main.exclude != null)
                     {
-                        string[] array = Main.exclude;
-                        for (int j = 0; j < array.Length; j++)
+                        for (int j = 0; j < Main.exclude.Length; j++)
                         {
-                            string text = array[j];
+                            string text = Main.exclude[j];
                             if (text.ToLower().CompareTo(directoryInfo2.FullName.ToLower()) == 0)
                             {
                                 if (Main.debug)
