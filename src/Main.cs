@@ -192,7 +192,7 @@ namespace check_filesystem_e
                 for (int i = 0; i < directories.Length; i++)
                 {
                     DirectoryInfo directoryInfo2 = directories[i];
-                    bool flag = false;
+                    bool excluded = false;
                     if (Main.exclude != null)
                     {
                         for (int j = 0; j < Main.exclude.Length; j++)
@@ -204,12 +204,12 @@ namespace check_filesystem_e
                                 {
                                     Console.WriteLine("Exclude: " + directoryInfo2.FullName);
                                 }
-                                flag = true;
+                                excluded = true;
                                 break;
                             }
                         }
                     }
-                    if (!flag)
+                    if (!excluded)
                     {
                         Main.walkDirectoryTree(directoryInfo2.FullName);
                     }
